@@ -32,5 +32,8 @@ namespace Logger.NLog
                 throw new ArgumentNullException(nameof(productName));
             return productName;
         }
+
+        private static T GetAttribute<T>(Assembly asm) where T : Attribute
+            => asm.GetCustomAttribute<T>();
     }
 }

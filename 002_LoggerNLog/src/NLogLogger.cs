@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Core.Logger;
 using global::NLog;
+using ILogger = Core.Logger.ILogger;
 
 namespace Logger.NLog
 {

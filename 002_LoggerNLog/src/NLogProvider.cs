@@ -6,6 +6,7 @@ using global::NLog;
 using global::NLog.Common;
 using global::NLog.Config;
 using global::NLog.Targets;
+using ILogger = Core.Logger.ILogger;
 
 namespace Logger.NLog
 {

@@ -1,0 +1,8 @@
+namespace Agent.Models;
+
+public enum StartProcessError
+{
+    Success,
+    ProcessNotFound,
+    Fail
+}

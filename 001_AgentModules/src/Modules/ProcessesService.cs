@@ -1,0 +1,20 @@
+using System.Diagnostics;
+
+namespace Agent.Modules;
+
+public class ProcessesService
+{
+    /// <summary>
+    /// A process that is already gone counts as killed.
+    /// </summary>
+    public void KillProcessById(int pid)
+    {
+        try
+        {
+            Process.GetProcessById(pid).Kill();
+        }
+        catch (ArgumentException)
+        {
+        }
+    }
+}
