@@ -39,7 +39,7 @@ internal class TestAgent
     /// </summary>
     public ProcessDescriptor Game(string exeName, string seconds)
     {
-        var path = Settings.BuildsPath + "\\Acme\\Game\\Bin\\" + exeName;
+        var path = GamePath(exeName);
         File.Copy("/bin/sleep", path);
         return new ProcessDescriptor
         {
@@ -52,7 +52,9 @@ internal class TestAgent
     /// The Saved folder of the game that Game makes, on the side "WindowsServer" or "WindowsNoEditor".
     /// </summary>
     public string Saved(string side) =>
-        Path.Combine(Settings.BuildsPath, "Acme", "Game", side, Path.GetFileName(Settings.BuildsPath + "\\Acme\\Game\\Bin\\Game"), "Saved");
+        Path.Combine(Settings.BuildsPath, "Acme", "Game", side, Path.GetFileName(GamePath("Game")), "Saved");
+
+    private string GamePath(string exeName) => Settings.BuildsPath + "\\Acme\\Game\\Bin\\" + exeName;
 
     /// <summary>
     /// A zombie, which nobody reaps where PID 1 does not, has ended too.

@@ -34,15 +34,16 @@ public class AppProcessWatcher : IDisposable
     private int FindProcessId()
     {
         foreach (var process in Process.GetProcesses())
-            try
-            {
-                if (string.Equals(process.MainModule?.FileName, Model.ExePath, StringComparison.OrdinalIgnoreCase))
-                    return process.Id;
-            }
-            catch (Exception)
-            {
-                // Processes of other users, and those that exit meanwhile, can't be read.
-            }
+            using (process)
+                try
+                {
+                    if (string.Equals(process.MainModule?.FileName, Model.ExePath, StringComparison.OrdinalIgnoreCase))
+                        return process.Id;
+                }
+                catch (Exception)
+                {
+                    // Processes of other users, and those that exit meanwhile, can't be read.
+                }
 
         return 0;
     }

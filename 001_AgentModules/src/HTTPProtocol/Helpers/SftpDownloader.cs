@@ -23,7 +23,8 @@ public class SftpDownloader
             using var client = new SftpClient(_properties.Host, _properties.Port, _properties.Username, _properties.Password);
             await client.ConnectAsync(token);
 
-            var levels = remoteDir.TrimEnd('/').Split('/');
+            var targetDir = remoteDir.TrimEnd('/');
+            var levels = targetDir.Split('/');
             for (var i = 1; i <= levels.Length; i++)
             {
                 var dir = string.Join('/', levels[..i]);
@@ -32,7 +33,7 @@ public class SftpDownloader
             }
 
             await using var file = File.OpenRead(localFilePath);
-            await client.UploadFileAsync(file, $"{remoteDir.TrimEnd('/')}/{remoteFileName}", token);
+            await client.UploadFileAsync(file, $"{targetDir}/{remoteFileName}", token);
             log.Information($"Uploaded {localFilePath} to {remoteDir}");
             return true;
         }
