@@ -48,7 +48,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     {
         try
         {
-            Process.GetProcessById(pid);
+            Process.GetProcessById(pid).Dispose();
         }
         catch (ArgumentException)
         {
@@ -126,6 +126,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     {
         foreach (var proc in GetChildProcesses(process))
         {
+            using var child = proc;
             // The SteamVR process is skipped even when it is a child, so stopping a game never
             // takes down SteamVR.
             if (proc.Id == _steamVRProcessInfo.Watcher.Model.ProcessId) continue;
@@ -144,11 +145,14 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     /// GetProcessById makes that call throw, and the whole stop is then logged as failed.
     /// </summary>
     private static IList<Process> GetChildProcesses(Process process)
-        => new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}")
-            .Get()
+    {
+        using var searcher = new ManagementObjectSearcher($"Select * From Win32_Process Where ParentProcessID={process.Id}");
+        using var children = searcher.Get();
+        return children
             .Cast<ManagementObject>()
             .Select(mo => Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])))
             .ToList();
+    }
 
     public StartProcessResult Stop(ProcessDescriptor pd)
     {
@@ -172,7 +176,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
             try
             {
                 log.Information($"Getting process by ID {pd.PID}");
-                var process = Process.GetProcessById(pd.PID);
+                using var process = Process.GetProcessById(pd.PID);
                 log.Information($"Try to kill process {process.ProcessName} {pd.Name} {pd.Path}");
                 KillProcessAndChildren(process);
             }

@@ -43,7 +43,7 @@ namespace Logger.NLog
                     FileName =
                         $@"{LogFolderPath}\{DateTime:yyyy-MM-dd}\{DateTime:HH-mm-ss}_{level.Name}.log",
                     Layout = "${longdate} ${message} ${newline}",
-                    ArchiveFileName = $@"{LogFolderPath}\Archive\{DateTime:yyyy-MM-dd}.log",
+                    ArchiveFileName = $@"{LogFolderPath}\Archive\{DateTime:yyyy-MM-dd}_{level.Name}.log",
                     ArchiveAboveSize = ArchiveAboveSize,
                     ArchiveEvery = FileArchivePeriod.Day,
                     ArchiveNumbering = ArchiveNumberingMode.Rolling,

@@ -4,14 +4,14 @@ using System.Text.RegularExpressions;
 
 namespace System.Management;
 
-public class ManagementObjectSearcher(string queryString)
+public class ManagementObjectSearcher(string queryString) : IDisposable
 {
-    public IEnumerable<ManagementObject> Get()
+    public ManagementObjectCollection Get()
     {
         var match = Regex.Match(queryString, @"^Select \* From Win32_Process Where ParentProcessID=(\d+)$", RegexOptions.IgnoreCase);
         if (!match.Success) throw new NotSupportedException($"Only child processes can be queried: {queryString}");
 
-        var children = new List<ManagementObject>();
+        var children = new ManagementObjectCollection();
         foreach (var dir in Directory.GetDirectories("/proc"))
         {
             if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
@@ -32,6 +32,18 @@ public class ManagementObjectSearcher(string queryString)
         }
 
         return children;
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
+// Holds no handles here, unlike WMI's, so disposing it frees nothing.
+public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+{
+    public void Dispose()
+    {
     }
 }
 

@@ -11,7 +11,8 @@ public class ProcessesService
     {
         try
         {
-            Process.GetProcessById(pid).Kill();
+            using var process = Process.GetProcessById(pid);
+            process.Kill();
         }
         catch (ArgumentException)
         {
