@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Management;
 using System.Net;
 using System.Net.Sockets;
@@ -36,7 +35,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
         var res = Stop(pd);
         // Starts again only on a clean stop; the descriptor returned by Stop is reused, so the
         // GUID stays the same.
-        if (res.Error == StartProcessError.Success && string.IsNullOrEmpty(res.ErrorText)) return Start(res?.ProcessDescriptor, true);
+        if (res.Error == StartProcessError.Success && string.IsNullOrEmpty(res.ErrorText)) return Start(res.ProcessDescriptor, true);
         return res;
     }
 
@@ -300,7 +299,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 const int second = 1000;
                 // The archive stays in the temp folder for the configured number of seconds before
                 // deletion; a value of 0 deletes it at once.
-                await  Task.Delay(_settingsService.Settings.Item().DelayBeforeRemoveLogArchiveInSeconds * second);
+                await Task.Delay(_settingsService.Settings.Item().DelayBeforeRemoveLogArchiveInSeconds * second);
                 File.Delete(logFileFullName);
             }
             catch (Exception e)
@@ -339,23 +338,23 @@ internal class CommonProcessBehaviour : IProcessBehaviour
         var project = appPathChunks[1];
         var projectDir = Path.Combine(buildsPath, company, project);
 
-        var vrPostFix = "-Win64-Shipping";  
+        var shippingPostfix = "-Win64-Shipping";
         // Example: "GameServer-Win64-Shipping" becomes "GameServer", then "Game" below, so server
         // and client builds resolve to the same Saved folder name.
-        exeName = exeName.Replace(vrPostFix, "");
+        exeName = exeName.Replace(shippingPostfix, "");
 
         // Only a name ending in "Server" counts as server; this decides which Crashes folder is
         // collected, while logs are taken from both sides.
-        var isServer = exeName.EndsWith("Server"); ;
+        var isServer = exeName.EndsWith("Server");
         if (isServer)
             exeName = exeName.Replace("Server", "");
 
         var serverDir = Path.Combine(projectDir, serverPath, exeName, savedDir);
         var clientDir = Path.Combine(projectDir, clientPath, exeName, savedDir);
-        var serverLogdDir = Path.Combine(serverDir, logsDir);
-        var clientLogdDir = Path.Combine(clientDir, logsDir);
+        var serverLogsPath = Path.Combine(serverDir, logsDir);
+        var clientLogsPath = Path.Combine(clientDir, logsDir);
 
-        var serverLogsDir = new DirectoryInfo(serverLogdDir);
+        var serverLogsDir = new DirectoryInfo(serverLogsPath);
         if (serverLogsDir.Exists)
         {
             var serverLogs = serverLogsDir.GetFiles();
@@ -374,7 +373,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
             }
         }
 
-        var clientLogsDir = new DirectoryInfo(clientLogdDir);
+        var clientLogsDir = new DirectoryInfo(clientLogsPath);
         if (clientLogsDir.Exists)
         {
             var clientLogs = clientLogsDir.GetFiles();
