@@ -18,7 +18,7 @@ namespace Logger.NLog
         /// Taken once per process, so every log file name uses the start time and not the time of
         /// each write.
         /// </summary>
-        private static readonly DateTime DateTime = DateTime.UtcNow;
+        private static readonly DateTime StartTime = DateTime.UtcNow;
 
         private static string LogFolderPath;
 
@@ -41,9 +41,9 @@ namespace Logger.NLog
                 var target = new FileTarget("App" + level.Name)
                 {
                     FileName =
-                        $@"{LogFolderPath}\{DateTime:yyyy-MM-dd}\{DateTime:HH-mm-ss}_{level.Name}.log",
+                        $@"{LogFolderPath}\{StartTime:yyyy-MM-dd}\{StartTime:HH-mm-ss}_{level.Name}.log",
                     Layout = "${longdate} ${message} ${newline}",
-                    ArchiveFileName = $@"{LogFolderPath}\Archive\{DateTime:yyyy-MM-dd}_{level.Name}.log",
+                    ArchiveFileName = $@"{LogFolderPath}\Archive\{StartTime:yyyy-MM-dd}_{level.Name}.log",
                     ArchiveAboveSize = ArchiveAboveSize,
                     ArchiveEvery = FileArchivePeriod.Day,
                     ArchiveNumbering = ArchiveNumberingMode.Rolling,
